@@ -9,5 +9,6 @@ public enum RegistrationKind
     GenericSelf,
     TypeOf,
     Factory,
-    Instance
+    Instance,
+    Extension
 }

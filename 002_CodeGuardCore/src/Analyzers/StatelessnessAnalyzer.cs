@@ -1,4 +1,3 @@
-using CodeGuard.Core.Models;
 using Microsoft.CodeAnalysis;
 
 namespace CodeGuard.Core.Analyzers;

@@ -6,7 +6,7 @@ namespace CodeGuard.Core.Loader;
 /// Represents the result of loading a solution.
 /// </summary>
 public record LoadResult(
-    Solution Solution,
+    Solution? Solution,
     IReadOnlyList<Diagnostic> Diagnostics,
     int ProjectCount,
     int DocumentCount,

@@ -114,13 +114,13 @@ public sealed class SolutionLoader : ISolutionLoader, IDisposable
             if (projectCount == 0 && _diagnostics.Count > 0)
             {
                 // No projects loaded - return with diagnostics
-                return new LoadResult(solution, _diagnostics.ToList(), projectCount, documentCount, isSuccess: false);
+                return new LoadResult(solution, _diagnostics.ToList(), projectCount, documentCount, IsSuccess: false);
             }
 
             // Collect compilation errors for each project
             await CollectCompilationDiagnosticsAsync(solution, ct);
 
-            return new LoadResult(solution, _diagnostics.ToList(), projectCount, documentCount, isSuccess: true);
+            return new LoadResult(solution, _diagnostics.ToList(), projectCount, documentCount, IsSuccess: true);
         }
         catch (OperationCanceledException)
         {
@@ -163,7 +163,7 @@ public sealed class SolutionLoader : ISolutionLoader, IDisposable
 
             // The project count is always 1 here; the document count covers only the opened
             // project, even if OpenProjectAsync also pulled referenced projects into the solution.
-            return new LoadResult(solution, _diagnostics.ToList(), 1, project.Documents.Count(), isSuccess: true);
+            return new LoadResult(solution, _diagnostics.ToList(), 1, project.Documents.Count(), IsSuccess: true);
         }
         catch (OperationCanceledException)
         {
@@ -227,7 +227,7 @@ public sealed class SolutionLoader : ISolutionLoader, IDisposable
             // The caller recomputes its counts from the returned Solution, so loadedCount and
             // documentCount are used only inside this result.
             var documentCount = solution.Projects.Sum(p => p.Documents.Count());
-            return new LoadResult(solution, _diagnostics.ToList(), loadedCount, documentCount, isSuccess: true);
+            return new LoadResult(solution, _diagnostics.ToList(), loadedCount, documentCount, IsSuccess: true);
         }
         catch (Exception ex)
         {
@@ -371,7 +371,7 @@ public sealed class SolutionLoader : ISolutionLoader, IDisposable
             isEnabledByDefault: true);
 
         var diagnostics = new[] { Diagnostic.Create(descriptor, Location.None, message) };
-        return new LoadResult(null, diagnostics, 0, 0, isSuccess: false);
+        return new LoadResult(null, diagnostics, 0, 0, IsSuccess: false);
     }
 
     /// <summary>
