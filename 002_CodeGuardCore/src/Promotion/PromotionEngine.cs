@@ -31,10 +31,10 @@ public sealed class PromotionEngine : IPromotionEngine
 
         // Process services in dependency order (children first)
         // This ensures we know child lifetimes before calculating parent lifetimes
-        var topologicalOrder = graph.TopologicalSort().ToList();
+        var topologicalOrder = graph.TopologicalSort().Reverse().ToList();
 
-        // Relies on TopologicalSort yielding each dependency before its dependents; otherwise a
-        // parent reads a child's registered lifetime instead of its recommended one.
+        // TopologicalSort yields dependents first, so its order is walked reversed: each
+        // dependency then comes before its dependents, which read its recommended lifetime.
         foreach (var node in topologicalOrder)
         {
             var recommendation = CalculateNodePromotion(
