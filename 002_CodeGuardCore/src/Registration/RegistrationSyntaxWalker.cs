@@ -232,7 +232,7 @@ public sealed class RegistrationSyntaxWalker : CSharpSyntaxWalker
 
         registration = new RegistrationInfo(
             serviceType, serviceType, lifetime,
-            invocation.GetLocation(), RegistrationKind.GenericSelf);
+            invocation.GetLocation(), RegistrationKind.Extension);
         return true;
     }
 
