@@ -117,6 +117,15 @@ public sealed class CodeGuardApplication : ICodeGuardApplication
                 await _output.WriteLineAsync(reportOutput);
             }
 
+            // A failed load is reported as an error, one line per load diagnostic.
+            if (!result.LoadResult.IsSuccess)
+            {
+                foreach (var diag in result.LoadResult.Diagnostics)
+                {
+                    await _errorOutput.WriteLineAsync($"Error: {diag.GetMessage()}");
+                }
+            }
+
             // Perform code rewriting if requested
             if (options.Rewrite && result.Recommendations.Any(static r => r.HasChange))
             {
@@ -150,7 +159,7 @@ public sealed class CodeGuardApplication : ICodeGuardApplication
         var loadResult = await LoadAsync(options.Path, ct);
 
         // A failed load still yields a result carrying the load diagnostics and empty collections,
-        // so reporting and exit-code logic run unchanged on it.
+        // so the report runs unchanged on it; RunAsync reports the diagnostics as errors.
         if (!loadResult.IsSuccess || loadResult.Solution == null)
         {
             return new AnalysisResult(
@@ -353,8 +362,9 @@ public sealed class CodeGuardApplication : ICodeGuardApplication
 
     public static int DetermineExitCode(AnalysisResult result)
     {
-        // Errors outrank warnings: a result with both exits with 2.
-        if (result.HasErrors)
+        // A failed load and errors both exit with 2; errors outrank warnings, so a result with
+        // both exits with 2.
+        if (!result.LoadResult.IsSuccess || result.HasErrors)
             return 2;
         if (result.HasWarnings)
             return 1;

@@ -29,4 +29,14 @@ public sealed class CliTests
         Assert.StartsWith("Error: Invalid format 'xml'", error);
         Assert.Empty(output);
     }
+
+    [Fact]
+    public async Task FailedLoadIsReportedAsError()
+    {
+        var (exit, output, error) = await Cli.RunAsync("missing.sln");
+
+        Assert.Equal(2, exit);
+        Assert.Equal("Error: Solution file not found: missing.sln", error.Trim());
+        Assert.Contains("Projects loaded:    0", output);
+    }
 }
