@@ -54,6 +54,25 @@ internal static class Cli
         return target;
     }
 
+    /// <summary>
+    /// Writes a one-file class library holding the given code into a new temporary folder and
+    /// returns the project's path.
+    /// </summary>
+    public static string WriteProject(string code)
+    {
+        var folder = Directory.CreateTempSubdirectory("codeguard-").FullName;
+        File.WriteAllText(Path.Combine(folder, "App.cs"), code);
+        var project = Path.Combine(folder, "App.csproj");
+        File.WriteAllText(project, """
+            <Project Sdk="Microsoft.NET.Sdk">
+              <PropertyGroup>
+                <TargetFramework>net10.0</TargetFramework>
+              </PropertyGroup>
+            </Project>
+            """);
+        return project;
+    }
+
     private static string FindRepoRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
