@@ -362,8 +362,8 @@ public sealed class CodeGuardApplication : ICodeGuardApplication
 
     public static int DetermineExitCode(AnalysisResult result)
     {
-        // A failed load and errors both exit with 2; errors outrank warnings, so a result with
-        // both exits with 2.
+        // A failed load exits with 2, as do errors, which outrank warnings: a result with both
+        // exits with 2.
         if (!result.LoadResult.IsSuccess || result.HasErrors)
             return 2;
         if (result.HasWarnings)
