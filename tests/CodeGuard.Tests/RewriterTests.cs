@@ -1,6 +1,5 @@
 using CodeGuard.Core;
 using CodeGuard.Core.Promotion;
-using CodeGuard.Core.Registration;
 using CodeGuard.Core.Rewriter;
 
 namespace CodeGuard.Tests;
