@@ -12,6 +12,7 @@ public sealed class AnalyzerTests
             services.AddSingleton<Empty>();
             services.AddSingleton<WithDeps>();
             services.AddSingleton<Counter>();
+            services.AddSingleton<Registry>();
             """, """
             public sealed class Empty { private const int Limit = 3; public int Twice => Limit * 2; }
             public sealed class WithDeps { private readonly Empty _empty; private readonly System.Func<int> _next; public WithDeps(Empty empty, System.Func<int> next) { _empty = empty; _next = next; } }
@@ -22,6 +23,7 @@ public sealed class AnalyzerTests
                 public string Name { get; set; } = "";
                 public string Id { get; init; } = "";
             }
+            public sealed class Registry { public System.Collections.Generic.Dictionary<string, int> Entries { get; } = new(); }
             """));
         var model = (await analysis.Solution.Projects.Single().Documents.Single().GetSemanticModelAsync())!;
         var stringType = model.Compilation.GetSpecialType(Microsoft.CodeAnalysis.SpecialType.System_String);
@@ -35,6 +37,7 @@ public sealed class AnalyzerTests
         Assert.Equal(
             ["_count MutableField", "_seen MutableCollectionField", "Name PropertyWithSetter"],
             counter.StatefulMembers.Select(m => $"{m.Name} {m.Reason}"));
+        Assert.Equal(StatelessnessClassification.Stateful, analysis.Statelessness[analysis.Graph.Node("Registry")].Classification);
         Assert.Equal(StatelessnessClassification.Unknown, unknown.Classification);
     }
 

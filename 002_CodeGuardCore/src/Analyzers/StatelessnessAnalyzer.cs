@@ -209,8 +209,10 @@ public sealed class StatelessnessAnalyzer : IStatelessnessAnalyzer
         // Auto-properties with public/internal setters are mutable state
         if (property.SetMethod is null)
         {
-            // Get-only property - stateless
-            return new PropertyAnalysisResult(false, null);
+            // Get-only property - stateless, unless it holds a mutable collection
+            return IsMutableCollectionType(property.Type)
+                ? new PropertyAnalysisResult(true, new StatefulMember(property, StatefulReason.MutableCollectionField))
+                : new PropertyAnalysisResult(false, null);
         }
 
         // Init-only setters are OK - they can only be set during initialization
