@@ -15,6 +15,7 @@ public sealed class EntryPointTests
             services.AddSingleton<Plain>();
             var app = new object();
             app.MapGet("/health", () => "ok");
+            Microsoft.AspNetCore.Builder.MapExtensions.Map(app, "/admin", branch => { });
             """, """
             public sealed class OrdersController : Microsoft.AspNetCore.Mvc.ControllerBase { }
             public sealed class Worker : Microsoft.Extensions.Hosting.BackgroundService { }
@@ -29,6 +30,10 @@ public sealed class EntryPointTests
             public static class EndpointRouteBuilderExtensions
             {
                 public static void MapGet(this object endpoints, string pattern, System.Delegate handler) { }
+            }
+            namespace Microsoft.AspNetCore.Builder
+            {
+                public static class MapExtensions { public static void Map(this object app, string pathMatch, System.Action<object> configuration) { } }
             }
             """));
         var graph = await InMemory.GraphAsync(solution);

@@ -256,9 +256,10 @@ public sealed class EntryPointDetector : IEntryPointDetector
 
         var containingTypeName = GetFullTypeName(containingType);
 
-        // Check if this is from ASP.NET Core routing (EndpointRouteBuilder, IEndpointRouteBuilder, etc.)
+        // Check if this is from ASP.NET Core routing (EndpointRouteBuilder, IEndpointRouteBuilder, etc.);
+        // the middleware-branching Map of Microsoft.AspNetCore.Builder is not an endpoint
         if (!containingTypeName.Contains("EndpointRouteBuilder") &&
-            !containingTypeName.Contains("Microsoft.AspNetCore"))
+            !containingTypeName.Contains("Microsoft.AspNetCore.Routing"))
             return null;
 
         // Try to extract the route pattern from the first argument
