@@ -54,6 +54,22 @@ public sealed class PromotionTests
     }
 
     [Fact]
+    public async Task ServiceHoldingAnUnanalyzableDependencyIsCappedAtScoped()
+    {
+        var analysis = await InMemory.AnalyzeAsync(InMemory.Code("""
+            services.AddSingleton<System.Text.StringBuilder>();
+            services.AddTransient<Writer>();
+            """, """
+            public sealed class Writer { private readonly System.Text.StringBuilder _text; public Writer(System.Text.StringBuilder text) => _text = text; }
+            """));
+
+        var writer = new PromotionEngine().CalculatePromotions(analysis.Graph, analysis.Statelessness, analysis.Infections)
+            .Single(r => r.Service.ImplementationType.Name == "Writer");
+
+        Assert.Equal((ServiceLifetime.Scoped, PromotionReason.ThreadSafetyUncertain), (writer.RecommendedLifetime, writer.Reason));
+    }
+
+    [Fact]
     public async Task ChildConstraintNeverDemotes()
     {
         var analysis = await InMemory.AnalyzeAsync(InMemory.Code("""

@@ -81,8 +81,10 @@ public sealed class PromotionEngine : IPromotionEngine
             reasoningSteps.Add($"Scope-infected via {infectionInfo?.Source}");
         }
 
-        // Step 3: Determine whether thread safety is uncertain
-        bool hasUncertainThreadSafety = classification == StatelessnessClassification.Unknown;
+        // Step 3: Thread safety is uncertain when a dependency could not be analyzed, such as a
+        // registered type with no source
+        bool hasUncertainThreadSafety = graph.GetDependencies(node).Any(dep =>
+            !statelessness.TryGetValue(dep, out var depInfo) || depInfo.Classification == StatelessnessClassification.Unknown);
 
         // Step 4: Apply decision matrix
         var optimalLifetime = LifecycleDecisionMatrix.DetermineOptimalLifetime(
