@@ -43,8 +43,9 @@ public sealed class RegistrationTests
     public async Task RecognisedExtensionMethodsHaveDefaultLifetimes()
     {
         var registrations = await ScanAsync("""
-            services.AddDbContext<Cache>();
+            services.AddDbContext<Cache>(options => options.ToString());
             services.AddHttpClient<IClock, Clock>();
+            services.AddHttpClient("github");
             services.AddMvc<Clock>();
             services.AddLogging(x => x.ToString());
             services.AddSomethingElse<Clock>();
@@ -52,9 +53,9 @@ public sealed class RegistrationTests
 
         Assert.Equal(
             [
-                "GenericSelf Scoped Cache Cache",
-                "Generic Singleton IClock Clock",
-                "GenericSelf Transient Clock Clock"
+                "Extension Scoped Cache Cache",
+                "Extension Transient IClock Clock",
+                "Extension Transient Clock Clock"
             ],
             registrations.Select(Describe));
     }

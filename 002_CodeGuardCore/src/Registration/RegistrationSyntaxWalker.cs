@@ -42,7 +42,6 @@ public sealed class RegistrationSyntaxWalker : CSharpSyntaxWalker
     /// </summary>
     private static readonly HashSet<string> SingletonByDefaultMethods =
     [
-        "AddHttpClient",
         "AddMemoryCache",
         "AddDistributedMemoryCache",
         "AddStackExchangeRedisCache",
@@ -57,8 +56,12 @@ public sealed class RegistrationSyntaxWalker : CSharpSyntaxWalker
         "AddGrpc"
     ];
 
+    /// <summary>
+    /// Typed HTTP clients, AddHttpClient&lt;TClient&gt;, are registered as transient.
+    /// </summary>
     private static readonly HashSet<string> TransientByDefaultMethods =
     [
+        "AddHttpClient",
         "AddHttpContextAccessor",
         "AddControllers",
         "AddControllersWithViews",
@@ -122,16 +125,23 @@ public sealed class RegistrationSyntaxWalker : CSharpSyntaxWalker
         // Order matters: the generic form is tried first, so any call with type arguments is
         // settled there. The typeof, factory and instance forms are reached only for non-generic
         // calls.
-        if (TryExtractGenericRegistration(invocation, out INamedTypeSymbol? serviceType,
+        if (TryExtractGenericRegistration(invocation, methodName, out INamedTypeSymbol? serviceType,
             out INamedTypeSymbol? implType, out RegistrationKind kind))
         {
+            // Only the explicit lifetime methods can be renamed; a type registration through any
+            // other, such as AddHttpClient<TClient>(), is an Extension one for manual review.
+            if (kind != RegistrationKind.Factory && !ExplicitLifetimeMethods.ContainsKey(methodName))
+            {
+                kind = RegistrationKind.Extension;
+            }
+
             registration = new RegistrationInfo(
                 serviceType, implType, lifetime,
                 invocation.GetLocation(), kind);
             return true;
         }
 
-        if (TryExtractTypeOfRegistration(invocation, out serviceType, out implType))
+        if (TryExtractTypeOfRegistration(invocation, methodName, out serviceType, out implType))
         {
             registration = new RegistrationInfo(
                 serviceType, implType, lifetime,
@@ -150,7 +160,7 @@ public sealed class RegistrationSyntaxWalker : CSharpSyntaxWalker
 
         // An instance registration has a known value type but no stated service type, so
         // ServiceType is null.
-        if (TryExtractInstanceRegistration(invocation, out implType))
+        if (TryExtractInstanceRegistration(invocation, methodName, out implType))
         {
             registration = new RegistrationInfo(
                 null, implType, lifetime,
@@ -251,6 +261,7 @@ public sealed class RegistrationSyntaxWalker : CSharpSyntaxWalker
 
     private bool TryExtractGenericRegistration(
         InvocationExpressionSyntax invocation,
+        string methodName,
         out INamedTypeSymbol? serviceType,
         out INamedTypeSymbol? implType,
         out RegistrationKind kind)
@@ -277,8 +288,9 @@ public sealed class RegistrationSyntaxWalker : CSharpSyntaxWalker
         }
 
         // A lambda argument takes priority over the type-argument count. AddScoped<IFoo>(sp =>
-        // ...) is a Factory registration, not GenericSelf.
-        if (HasFactoryArgument(invocation))
+        // ...) is a Factory registration, not GenericSelf. The lambda of AddDbContext<T>(options =>
+        // ...) and its variants only configures options, so those stay type registrations.
+        if (HasFactoryArgument(invocation) && !methodName.StartsWith("AddDbContext", StringComparison.Ordinal))
         {
             serviceType = GetTypeSymbol(typeArgs.Arguments[0]);
             kind = RegistrationKind.Factory;
@@ -309,6 +321,7 @@ public sealed class RegistrationSyntaxWalker : CSharpSyntaxWalker
 
     private bool TryExtractTypeOfRegistration(
         InvocationExpressionSyntax invocation,
+        string methodName,
         out INamedTypeSymbol? serviceType,
         out INamedTypeSymbol? implType)
     {
@@ -316,6 +329,15 @@ public sealed class RegistrationSyntaxWalker : CSharpSyntaxWalker
         implType = null;
 
         SeparatedSyntaxList<ArgumentSyntax> arguments = invocation.ArgumentList.Arguments;
+        // A lone typeof is a self-registration, as in AddScoped(typeof(Foo)), for the explicit
+        // lifetime methods only.
+        if (arguments.Count == 1 && arguments[0].Expression is TypeOfExpressionSyntax selfTypeOf &&
+            ExplicitLifetimeMethods.ContainsKey(methodName))
+        {
+            serviceType = implType = GetTypeSymbol(selfTypeOf.Type);
+            return serviceType is not null;
+        }
+
         // Needs typeof(service) and typeof(implementation) as the first two arguments; any further
         // arguments are not inspected.
         if (arguments.Count < 2)
@@ -369,14 +391,16 @@ public sealed class RegistrationSyntaxWalker : CSharpSyntaxWalker
 
     private bool TryExtractInstanceRegistration(
         InvocationExpressionSyntax invocation,
+        string methodName,
         out INamedTypeSymbol? implType)
     {
         implType = null;
 
         SeparatedSyntaxList<ArgumentSyntax> arguments = invocation.ArgumentList.Arguments;
-        // Exactly one argument that is neither typeof nor a lambda counts as an instance. The
+        // Exactly one argument that is neither typeof nor a lambda counts as an instance, in an
+        // explicit lifetime method only: the argument of AddHttpClient("name") is no service. The
         // recorded type is the argument's static type, so AddSingleton(new Foo()) records Foo.
-        if (arguments.Count != 1)
+        if (arguments.Count != 1 || !ExplicitLifetimeMethods.ContainsKey(methodName))
         {
             return false;
         }
