@@ -45,12 +45,15 @@ public sealed class GraphTests
     }
 
     [Fact]
-    public async Task TwoServiceCycleIsRecorded()
+    public async Task TwoServiceCycleAndSelfLoopAreRecorded()
     {
         var graph = await InMemory.GraphAsync(InMemory.Solution(Source));
+        var selfLoop = await InMemory.GraphAsync(InMemory.Solution(InMemory.Code(
+            "services.AddSingleton<Chain>();", "public sealed class Chain { public Chain(Chain next) { } }")));
 
         var cycle = Assert.Single(graph.CircularDependencies).Cycle;
         Assert.Equal(["Ping", "Pong"], cycle.Select(n => n.ImplementationType.Name).Order());
+        Assert.Equal(["Chain"], Assert.Single(selfLoop.CircularDependencies).Cycle.Select(n => n.ImplementationType.Name));
     }
 
     [Fact]

@@ -43,11 +43,11 @@ public sealed class CycleDetector
             }
         }
 
-        // Add detected cycles to the graph
+        // Replace the graph's cycles with the detected ones, so running detection twice on one
+        // graph stores every cycle once.
+        graph.ClearCircularDependencies();
         foreach (var cycle in _cycles)
         {
-            // Each call appends to the graph's cycle list, so running detection twice on one graph
-            // stores every cycle twice.
             graph.AddCircularDependency(cycle);
         }
 
@@ -97,8 +97,8 @@ public sealed class CycleDetector
                 scc.Add(member);
             } while (member != node);
 
-            // Only report SCCs with more than one member (actual cycles)
-            if (scc.Count > 1)
+            // Only report SCCs with more than one member, or a service that depends on itself
+            if (scc.Count > 1 || node.Dependencies.Any(edge => edge.Target == node))
             {
                 // Reverse to show dependency order
                 scc.Reverse();

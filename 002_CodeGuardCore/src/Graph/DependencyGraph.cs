@@ -189,13 +189,18 @@ public sealed class DependencyGraph : IDependencyGraph
     }
 
     /// <summary>
+    /// Removes all recorded circular dependencies.
+    /// </summary>
+    internal void ClearCircularDependencies() => _cycles.Clear();
+
+    /// <summary>
     /// Detects circular dependencies in the graph using Tarjan's algorithm.
     /// </summary>
     /// <returns>A list of detected circular dependencies.</returns>
     public IReadOnlyList<CircularDependency> DetectCycles()
     {
         // A new detector is created on each call, so detection state never leaks between calls,
-        // but every call adds its cycles to CircularDependencies again.
+        // and every call replaces the cycles in CircularDependencies.
         var detector = new CycleDetector();
         return detector.DetectCycles(this);
     }
