@@ -83,8 +83,8 @@ public sealed class SolutionLoader : ISolutionLoader, IDisposable
         try
         {
             EnsureMsBuildRegistered();
-            // Every load creates a new workspace and overwrites the field without disposing the
-            // old one, so only the last workspace is released by Dispose.
+            // Every load creates a new workspace and disposes the one of the previous load.
+            _workspace?.Dispose();
             _workspace = CreateWorkspace();
 
             Solution solution;
@@ -153,6 +153,7 @@ public sealed class SolutionLoader : ISolutionLoader, IDisposable
         try
         {
             EnsureMsBuildRegistered();
+            _workspace?.Dispose();
             _workspace = CreateWorkspace();
 
             var project = await _workspace.OpenProjectAsync(projectPath, cancellationToken: ct);
@@ -213,7 +214,7 @@ public sealed class SolutionLoader : ISolutionLoader, IDisposable
                     solution = project.Solution;
                     loadedCount++;
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     AddWarningDiagnostic($"Failed to load project '{Path.GetFileName(projectPath)}': {ex.Message}");
                 }
@@ -229,7 +230,7 @@ public sealed class SolutionLoader : ISolutionLoader, IDisposable
             var documentCount = solution.Projects.Sum(p => p.Documents.Count());
             return new LoadResult(solution, _diagnostics.ToList(), loadedCount, documentCount, IsSuccess: true);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return CreateFailureResult($"Failed to parse .slnx file: {ex.Message}");
         }
