@@ -202,14 +202,14 @@ public sealed class EntryPointDetector : IEntryPointDetector
         }
 
         // Try to find by service type
-        foreach (var (_, dochNode) in graph.Nodes)
+        foreach (var (_, candidate) in graph.Nodes)
         {
             // Only the first node whose service type equals the detected type is marked; any other
             // implementations of it are left unmarked.
-            if (dochNode.ServiceType != null &&
-                SymbolEqualityComparer.Default.Equals(dochNode.ServiceType, typeSymbol))
+            if (candidate.ServiceType != null &&
+                SymbolEqualityComparer.Default.Equals(candidate.ServiceType, typeSymbol))
             {
-                graph.MarkAsEntryPoint(dochNode, kind);
+                graph.MarkAsEntryPoint(candidate, kind);
                 return;
             }
         }

@@ -124,14 +124,14 @@ public static class DependencyGraphSerializer
         // Add circular dependencies
         foreach (var cycle in graph.CircularDependencies)
         {
-            var cycle_dependency = new SerializableCircularDependency();
+            var serializableCycle = new SerializableCircularDependency();
             // Each cycle is written as the ordered list of its member names as the graph stored
             // it.
             foreach (var node in cycle.Cycle)
             {
-                cycle_dependency.Cycle.Add(node.FullyQualifiedName);
+                serializableCycle.Cycle.Add(node.FullyQualifiedName);
             }
-            result.CircularDependencies.Add(cycle_dependency);
+            result.CircularDependencies.Add(serializableCycle);
         }
 
         return result;
