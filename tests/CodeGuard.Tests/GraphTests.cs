@@ -1,5 +1,4 @@
 using CodeGuard.Core.EntryPoint;
-using CodeGuard.Core.Graph;
 using CodeGuard.Core.Graph.Serialization;
 
 namespace CodeGuard.Tests;

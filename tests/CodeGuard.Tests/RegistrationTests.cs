@@ -1,4 +1,3 @@
-using CodeGuard.Core;
 using CodeGuard.Core.Registration;
 
 namespace CodeGuard.Tests;

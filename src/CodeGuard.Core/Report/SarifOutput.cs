@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace CodeGuard.Core.Report;
 
 /// <summary>Models for SARIF output format.</summary>
