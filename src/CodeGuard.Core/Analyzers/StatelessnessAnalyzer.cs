@@ -64,7 +64,6 @@ public sealed class StatelessnessAnalyzer : IStatelessnessAnalyzer
         }
 
         var statefulMembers = new List<StatefulMember>();
-        var hasInstanceFields = false;
         var hasReadonlyDependencies = false;
 
         // Analyze fields

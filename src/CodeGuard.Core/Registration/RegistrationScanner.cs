@@ -1,9 +1,4 @@
-using System.Collections.Immutable;
-using System.Threading;
 using Microsoft.CodeAnalysis;
-using Microsoft.CodeAnalysis.CSharp;
-using Microsoft.CodeAnalysis.CSharp.Syntax;
-using Microsoft.CodeAnalysis.FindSymbols;
 
 namespace CodeGuard.Core.Registration;
 
@@ -28,10 +23,7 @@ public sealed class RegistrationScanner : IRegistrationScanner
             // request takes effect at the next item boundary.
             ct.ThrowIfCancellationRequested();
 
-            IReadOnlyList<ServiceRegistration> projectRegistrations =
-                await ScanProjectAsync(project, ct);
-
-            registrations.AddRange(projectRegistrations);
+            registrations.AddRange(await ScanProjectAsync(project, ct));
         }
 
         return registrations;
@@ -47,10 +39,7 @@ public sealed class RegistrationScanner : IRegistrationScanner
         {
             ct.ThrowIfCancellationRequested();
 
-            IReadOnlyList<ServiceRegistration> documentRegistrations =
-                await ScanDocumentAsync(document, ct);
-
-            registrations.AddRange(documentRegistrations);
+            registrations.AddRange(await ScanDocumentAsync(document, ct));
         }
 
         return registrations;
@@ -80,7 +69,7 @@ public sealed class RegistrationScanner : IRegistrationScanner
         walker.Visit(root);
 
         return walker.Registrations
-            .Select(info => CreateServiceRegistration(info))
+            .Select(CreateServiceRegistration)
             .ToList();
     }
 

@@ -110,7 +110,7 @@ public sealed class RegistrationSyntaxWalker : CSharpSyntaxWalker
         InvocationExpressionSyntax invocation,
         out RegistrationInfo registration)
     {
-        registration = default!;
+        registration = default;
 
         string? methodName = GetMethodName(invocation);
         if (methodName is null || !AllRecognizedMethods.Contains(methodName))
@@ -212,7 +212,7 @@ public sealed class RegistrationSyntaxWalker : CSharpSyntaxWalker
         ServiceLifetime lifetime,
         out RegistrationInfo registration)
     {
-        registration = default!;
+        registration = default;
 
         if (ExplicitLifetimeMethods.ContainsKey(methodName))
         {

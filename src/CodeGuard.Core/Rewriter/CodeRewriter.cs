@@ -156,7 +156,6 @@ public sealed class CodeRewriter : ICodeRewriter
         CancellationToken ct)
     {
         var skips = new List<RewriteSkip>();
-        int modified = 0;
 
         var root = await document.GetSyntaxRootAsync(ct);
         if (root is null)
@@ -185,7 +184,7 @@ public sealed class CodeRewriter : ICodeRewriter
         // Use rewriter to process all registration calls
         var rewriter = new RegistrationRewriter(locationMap, skips);
         var newRoot = rewriter.Visit(root);
-        modified = rewriter.ModifiedCount;
+        var modified = rewriter.ModifiedCount;
 
         // Write back the modified document if changes were made
         if (modified > 0 && document.FilePath is not null)
