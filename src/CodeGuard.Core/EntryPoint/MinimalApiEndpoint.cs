@@ -7,5 +7,5 @@ namespace CodeGuard.Core.EntryPoint;
 /// </summary>
 public record MinimalApiEndpoint(
     string MethodName,
-    string Route,
+    string? Route,
     Location Location);

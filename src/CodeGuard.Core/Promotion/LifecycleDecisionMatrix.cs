@@ -39,7 +39,7 @@ public static class LifecycleDecisionMatrix
     /// <summary>
     /// Checks if the optimal lifetime represents a valid transition from the current lifetime.
     /// Transitions are one-way: Transient -> Scoped -> Singleton.
-    /// Requirement: Any recommendation that would cause a move to a shorter lifetime is rejected.
+    /// Any recommendation that would cause a move to a shorter lifetime is rejected.
     /// </summary>
     public static bool IsValidLifetimeTransition(ServiceLifetime current, ServiceLifetime recommended)
     {
